@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Windows;
 using System.Windows.Threading;
+using Velopack;
 
 namespace PeltaTo.Desktop;
 
@@ -40,6 +41,8 @@ public partial class App : Application
 {
     public App()
     {
+        // Velopack's start-up step; UpdateManager needs it first
+        VelopackApp.Build().Run();
         DebugLog.Write("===== App ctor =====");
 
         AppDomain.CurrentDomain.UnhandledException += (_, e) =>
