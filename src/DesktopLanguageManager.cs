@@ -63,6 +63,7 @@ public static class DesktopLanguageManager
         ["settings.menu"] = new[] { "_Beállítások", "_Settings", "_Nastavenia" },
         ["settings.startWithWindows"] = new[] { "Indítás a Windows-szal", "Start with Windows", "Spustiť s Windows" },
         ["settings.globalHotkeys"] = new[] { "Globális gyorsbillentyűk", "Global hotkeys", "Globálne klávesové skratky" },
+        ["settings.language"] = new[] { "Nyelv", "Language", "Jazyk" },
         ["settings.clearLogin"] = new[] { "Bejelentkezési adatok törlése", "Clear login data", "Vymazať prihlasovacie údaje" },
         ["settings.checkUpdate"] = new[] { "Frissítés keresése...", "Check for updates...", "Skontrolovať aktualizácie..." },
 
