@@ -20,7 +20,7 @@ public partial class WidgetWindow : Window
     public WidgetType Type { get; }
     public event EventHandler? WidgetClosed;
 
-    private const string ApiBase = "https://api.widgethost.example";
+    private static readonly string ApiBase = Environment.GetEnvironmentVariable("PELTATO_API_BASE") ?? "https://api.widgethost.example";
     private readonly HttpClient _http = new();
     private readonly Func<Task<string?>> _getJwtAsync;
     private readonly WidgetSettings _settings;
