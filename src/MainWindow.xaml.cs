@@ -143,13 +143,13 @@ public partial class MainWindow : Window
                 foreach (var widget in _widgets.Values) widget.ApplyLanguage(language);
                 ApplyTexts();
                 break;
-            case "menu.quickExpense": OpenQuickPopup("popup.quickExpense.title", "/quick/expense"); break;
-            case "menu.quickIncome": OpenQuickPopup("popup.quickIncome.title", "/quick/income"); break;
+            case "menu.quickExpense": OpenQuickPopup(income: false); break;
+            case "menu.quickIncome": OpenQuickPopup(income: true); break;
             case "menu.openBrowser":
                 Process.Start(new ProcessStartInfo(WebView.Source.AbsoluteUri) { UseShellExecute = true });
                 break;
             case "menu.exit": ExitApp(); break;
-            case "menu.refresh": WebView.Reload(); break;
+            case "menu.refresh": WebView.CoreWebView2?.Reload(); break;
             case "menu.home": WebView.CoreWebView2?.Navigate(AppUrl); break;
             case "menu.fullscreen":
                 WindowState = WindowState.Normal;
@@ -219,16 +219,16 @@ public partial class MainWindow : Window
         foreach (var widget in _widgets.Values) widget.TriggerRefresh();
     }
 
-    private void OpenQuickPopup(string titleKey, string path) => new Window
+    private void OpenQuickPopup(bool income) => new Window
     {
-        Title = T(titleKey),
+        Title = T(income ? "popup.quickIncome.title" : "popup.quickExpense.title"),
         Width = 420,
         Height = 600,
         WindowStartupLocation = WindowStartupLocation.CenterScreen,
         Content = new WebView2
         {
             CreationProperties = new CoreWebView2CreationProperties { UserDataFolder = DataFolder },
-            Source = new Uri(AppUrl + path)
+            Source = new Uri(AppUrl + (income ? "/quick/income" : "/quick/expense"))
         }
     }.Show();
 
@@ -295,8 +295,7 @@ public partial class MainWindow : Window
         if (msg == WmHotkey)
         {
             handled = true;
-            if (wParam.ToInt32() == HotkeyExpense) OpenQuickPopup("popup.quickExpense.title", "/quick/expense");
-            else OpenQuickPopup("popup.quickIncome.title", "/quick/income");
+            OpenQuickPopup(income: wParam.ToInt32() == HotkeyIncome);
         }
         return IntPtr.Zero;
     }
