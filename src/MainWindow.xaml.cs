@@ -237,8 +237,8 @@ public partial class MainWindow : Window
         if (WebView.CoreWebView2 == null || MessageBox.Show(T("dialog.clearLogin.message"), T("dialog.clearLogin.title"),
                 MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
         await WebView.CoreWebView2.Profile.ClearBrowsingDataAsync();
+        // The navigation's NavigationCompleted refreshes the widgets, which then show widget.noLogin
         WebView.CoreWebView2.Navigate(AppUrl);
-        RefreshWidgets();
     }
 
     private void WebView_CoreWebView2InitializationCompleted(object? sender, CoreWebView2InitializationCompletedEventArgs e)
