@@ -31,9 +31,7 @@ internal static class UpdateService
         {
             try
             {
-                var mgr = new UpdateManager(
-                    new SimpleWebSource(FeedUrl),
-                    null, null);
+                var mgr = new UpdateManager(new SimpleWebSource(FeedUrl));
 
                 // CurrentVersion is null when the app isn't running from an
                 // actual Velopack install (e.g. source-run via `dotnet run`)
@@ -45,8 +43,8 @@ internal static class UpdateService
             catch { }
 
             // Fallback to assembly version if not running as a Velopack-installed app
-            var asm = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
-            return asm is null ? "unknown" : $"{asm.Major}.{asm.Minor}.{asm.Build}";
+            var version = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
+            return version is null ? "unknown" : $"{version.Major}.{version.Minor}.{version.Build}";
         }
     }
 
