@@ -9,7 +9,7 @@ namespace PeltaTo.Desktop;
 /// <summary>
 /// Process-szintű diagnosztikai logger. Az app ide ír induláskor,
 /// illetve akkor is, ha valami kivételesen csendben eltűnne. Olvasd:
-///   %LOCALAPPDATA%\FolioSync_WebView2\debug.log
+///   %LOCALAPPDATA%\PeltaTo_WebView2\debug.log
 /// </summary>
 internal static class DebugLog
 {
