@@ -30,7 +30,7 @@ public partial class WidgetWindow : Window
     private bool _pinnedToDesktop;
     private bool _requestFailed;
 
-    private System.Globalization.CultureInfo FormatCulture => DesktopLanguageManager.Culture(_language);
+    private CultureInfo FormatCulture => DesktopLanguageManager.Culture(_language);
     private static readonly Brush PositiveBrush = new SolidColorBrush(Color.FromRgb(74, 222, 128));
     private static readonly Brush NegativeBrush = new SolidColorBrush(Color.FromRgb(248, 113, 113));
     private static readonly Brush NeutralBrush = new SolidColorBrush(Color.FromRgb(160, 160, 192));
